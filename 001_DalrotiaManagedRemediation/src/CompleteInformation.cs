@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Dalrotia.Managed.Sdk.Types;
+using Version = System.Version;
 
 namespace Dalrotia.Managed.Remediation
 {

@@ -29,6 +29,8 @@ namespace Dalrotia.Managed.Remediation
         IncompatibleInterfaceVersion = 20,
         MandatoryParametersAreNotAllSet = 21,
         LicenseInvalidAuthenticodeSignature = 22,
-        LicenseBlacklisted = 23
+        LicenseBlacklisted = 23,
+        REMEDIATION_SUCCESSFUL = NoError,
+        REMEDIATION_UNSUCCESSFUL = InternalError
     }
 }

@@ -12,6 +12,7 @@ using Dalrotia.Managed.Sdk.Callbacks.Native.TelemetryCallbacks;
 using Dalrotia.Managed.Sdk.Callbacks.Native.X64BitHandler;
 using Dalrotia.Managed.Sdk.Types;
 using Dalrotia.Managed.Sdk.Wrapper;
+using Version = Dalrotia.Managed.Sdk.Types.Version;
 
 namespace Dalrotia.Managed.Sdk
 {

@@ -50,9 +50,9 @@ namespace Dalrotia.Managed.Remediation.Loader
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         internal delegate uint CreateRemediationDelegate(
             Version interfaceVersion,
-            MandatoryInitializeParameters mandatory,
-            OptionalInitializeParameters optional,
-            CallbacksInitializeParameters callbacks,
+            Native.MandatoryInitializeParameters mandatory,
+            Native.OptionalInitializeParameters optional,
+            Native.CallbacksInitializeParameters callbacks,
             out IntPtr outValue);
 
         /// <summary>
@@ -97,13 +97,13 @@ namespace Dalrotia.Managed.Remediation.Loader
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         internal delegate bool RemediateGenericDelegate(
             IntPtr obj,
-            ref GenericInformation genericInfo,
+            ref Native.GenericInformation genericInfo,
             out Native.RemediationResult remediationResult);
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         internal delegate bool RemediateMalwareDelegate(
             IntPtr obj,
-            ref MalwareInformation genericInfo,
+            ref Native.MalwareInformation genericInfo,
             out Native.RemediationResult remediationResult);
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]

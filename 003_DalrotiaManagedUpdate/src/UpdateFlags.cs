@@ -1,0 +1,10 @@
+using System;
+
+namespace Dalrotia.Managed.Update
+{
+    [Flags]
+    public enum UpdateFlags : uint
+    {
+        None = 0
+    }
+}
