@@ -151,7 +151,7 @@ namespace Dalrotia.Managed.Remediation
                 throw new ArgumentException("Remediation is not initialized", nameof(remediation));
 
             if (getRdfVersionFunc(remediation, out var version) == false)
-                throw new Exception("Can't get remediation version");
+                throw new Exception("Can't get RDF version");
 
             return new System.Version(version.major, version.minor, version.revision, version.build);
         }
@@ -167,7 +167,7 @@ namespace Dalrotia.Managed.Remediation
             try
             {
                 if (expirationDate == IntPtr.Zero)
-                    throw new Exception("Can't get remediation version");
+                    throw new Exception("Can't get license expiration date");
                 // Read as ANSI and parsed with DateTime.TryParse under the current culture. Text
                 // that cannot be parsed throws, with the text in the message.
                 var strDate = Marshal.PtrToStringAnsi(expirationDate);
@@ -201,7 +201,7 @@ namespace Dalrotia.Managed.Remediation
             try
             {
                 if (result == IntPtr.Zero)
-                    throw new Exception("Can't get remediation version");
+                    throw new Exception("Can't get remediable malware names");
 
                 // For example, size 3 gives a three-slot array, and three pointer-sized entries
                 // are copied from result.
@@ -319,6 +319,7 @@ namespace Dalrotia.Managed.Remediation
                     quarantineGroupId = groupId.Pointer,
                     quarantineInfectedFileBeforeDeletion = malwareInfo.QuarantineInfectedFileBeforeDeletion,
                     deleteInfectedFile = malwareInfo.DeleteInfectedFile,
+                    performSystemCleanup = malwareInfo.PerformSystemCleanup,
                     additionalTelemetryInformationProperties = additionalTelemetryInformationProperties.Pointer,
                     additionalTelemetryInformationPropertiesSize = malwareInfo.AdditionalTelemetryInformation == null ? UIntPtr.Zero : (UIntPtr)malwareInfo.AdditionalTelemetryInformation.Count()
                 };

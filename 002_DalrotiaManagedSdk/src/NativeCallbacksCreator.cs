@@ -149,11 +149,10 @@ namespace Dalrotia.Managed.Sdk
                         }
                         else
                         {
-                            if(string.IsNullOrEmpty(currentKey))
-                                continue;
                             // Dictionary.Add throws ArgumentException if the engine sends the same
                             // key twice.
-                            propertiesDictionary.Add(currentKey, Utf8StringConverter.FromUtf8IntPtr(current));
+                            if(!string.IsNullOrEmpty(currentKey))
+                                propertiesDictionary.Add(currentKey, Utf8StringConverter.FromUtf8IntPtr(current));
                         }
                         position++;
                     }
@@ -191,9 +190,8 @@ namespace Dalrotia.Managed.Sdk
                     }
                     else
                     {
-                        if (string.IsNullOrEmpty(currentKey))
-                            continue;
-                        propertiesDictionary.Add(currentKey, Utf8StringConverter.FromUtf8IntPtr(current));
+                        if (!string.IsNullOrEmpty(currentKey))
+                            propertiesDictionary.Add(currentKey, Utf8StringConverter.FromUtf8IntPtr(current));
                     }
 
                     position++;
