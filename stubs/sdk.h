@@ -1,7 +1,7 @@
 /*
  * Stand-in header, not part of any engine: the Sdk's native structs (Dalrotia.Managed.Sdk's
  * Callbacks.Native and Types) as the remediation and update stand-ins receive them, and their
- * log and telemetry helpers. Only the tables those stand-ins call are spelled out.
+ * log, telemetry and string list helpers. Only the tables those stand-ins call are spelled out.
  */
 #ifndef STUBS_SDK_H
 #define STUBS_SDK_H
@@ -11,6 +11,7 @@
 #include <stddef.h>
 #include <stdint.h>
 #include <stdio.h>
+#include <stdlib.h>
 
 #define TEXT(s) ((s) ? (s) : "")
 
@@ -82,6 +83,20 @@ static inline void sdk_report_error(const TelemetryCallbacks *telemetry, uint32_
     if (telemetry && telemetry->reportErrorCallback && telemetry->reportErrorCallback->callback)
         telemetry->reportErrorCallback->callback(telemetry->reportErrorCallback->clientData, sdkNameId, version,
                                                  text, properties ? properties : NoProperties, count);
+}
+
+static inline void sdk_free_strings(char **strings, size_t count)
+{
+    for (size_t i = 0; strings && i < count; i++)
+        free(strings[i]);
+    free(strings);
+}
+
+/* The deleter that both stand-ins hand back with a list of strings. */
+static inline void sdk_delete_string_list(char ***list, size_t count)
+{
+    sdk_free_strings(*list, count);
+    *list = NULL;
 }
 
 #endif

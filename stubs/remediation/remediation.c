@@ -6,7 +6,6 @@
  * touched. It leaves out all remediation itself and never calls the quarantine, exclusion list, ACL,
  * hosts file, x64 handler or driver callbacks, whose tables it only keeps.
  */
-#include <stdlib.h>
 #include <string.h>
 #include "../sdk.h"
 
@@ -90,13 +89,6 @@ typedef struct
 typedef void (*StringDeleter)(char **string);
 typedef void (*StringListDeleter)(char ***list, size_t count);
 
-static void free_names(char **names, size_t count)
-{
-    for (size_t i = 0; i < count; i++)
-        free(names[i]);
-    free(names);
-}
-
 /* First line: major.minor.revision.build; every further non-empty line: a malware name. */
 static uint32_t read_definitions(Remediation *remediation, const char *licenseFilePath)
 {
@@ -164,7 +156,7 @@ uint32_t RemediationCreateV4(SdkVersion interfaceVersion, MandatoryInitializePar
             }
             else
             {
-                free_names(remediation->malwareNames, remediation->malwareNameCount);
+                sdk_free_strings(remediation->malwareNames, remediation->malwareNameCount);
                 free(remediation);
             }
         }
@@ -187,7 +179,7 @@ void RemediationDestroyV2(Remediation **instance)
 {
     if (!*instance)
         return;
-    free_names((*instance)->malwareNames, (*instance)->malwareNameCount);
+    sdk_free_strings((*instance)->malwareNames, (*instance)->malwareNameCount);
     free(*instance);
     *instance = NULL;
 }
@@ -222,14 +214,6 @@ char *RemediationGetLicenseExpirationDateV2(Remediation *remediation, StringDele
     return NULL;
 }
 
-static void delete_string_list(char ***list, size_t count)
-{
-    if (!*list)
-        return;
-    free_names(*list, count);
-    *list = NULL;
-}
-
 char **RemediationGetRemediableMalwareNamesV2(Remediation *remediation, size_t *count, StringListDeleter *deleter)
 {
     char **names = malloc((remediation->malwareNameCount + 1) * sizeof(char *));
@@ -237,7 +221,7 @@ char **RemediationGetRemediableMalwareNamesV2(Remediation *remediation, size_t *
     for (size_t i = 0; i < remediation->malwareNameCount; i++)
         names[i] = strdup(remediation->malwareNames[i]);
     *count = remediation->malwareNameCount;
-    *deleter = delete_string_list;
+    *deleter = sdk_delete_string_list;
     return names;
 }
 

@@ -8,7 +8,6 @@
  */
 #include <dirent.h>
 #include <errno.h>
-#include <stdlib.h>
 #include <string.h>
 #include <sys/stat.h>
 #include "../sdk.h"
@@ -156,13 +155,6 @@ uint32_t UpdateCreateV6(InterfaceVersion interfaceVersion, MandatoryInitializePa
     return Success;
 }
 
-static void free_strings(char **strings, size_t count)
-{
-    for (size_t i = 0; i < count; i++)
-        free(strings[i]);
-    free(strings);
-}
-
 void UpdateDestroyV2(Update **instance)
 {
     Update *update = *instance;
@@ -174,7 +166,7 @@ void UpdateDestroyV2(Update **instance)
     free(update->extractionDirectory);
     free(update->destinationDirectory);
     free(update->sourceDirectory);
-    free_strings(update->lastUpdatedFiles, update->lastUpdatedFilesCount);
+    sdk_free_strings(update->lastUpdatedFiles, update->lastUpdatedFilesCount);
     free(update);
     *instance = NULL;
 }
@@ -350,7 +342,7 @@ static uint32_t update_module(Update *update, const char *moduleName, const char
         bool exists = hash_file(path, localHash);
         add_file(strcmp(localHash, serverHash) == 0 ? &upToDate : &toUpdate, names[i], localHash, serverHash, exists);
     }
-    free_strings(names, nameCount);
+    sdk_free_strings(names, nameCount);
     sdk_log(update->callbacks.logCallbacks, Module, SeverityInformation,
             "Module %s %s for %s: %zu files to update, %zu up to date", TEXT(moduleName), version, TEXT(platform),
             toUpdate.count, upToDate.count);
@@ -363,7 +355,7 @@ static uint32_t update_module(Update *update, const char *moduleName, const char
 
     if (toUpdate.count == 0)
     {
-        free_strings(update->lastUpdatedFiles, update->lastUpdatedFilesCount);
+        sdk_free_strings(update->lastUpdatedFiles, update->lastUpdatedFilesCount);
         update->lastUpdatedFiles = NULL;
         update->lastUpdatedFilesCount = 0;
         goto done;
@@ -388,7 +380,7 @@ static uint32_t update_module(Update *update, const char *moduleName, const char
         goto done;
     }
 
-    free_strings(update->lastUpdatedFiles, update->lastUpdatedFilesCount);
+    sdk_free_strings(update->lastUpdatedFiles, update->lastUpdatedFilesCount);
     update->lastUpdatedFiles = calloc(toUpdate.count, sizeof(char *));
     update->lastUpdatedFilesCount = 0;
     for (size_t i = 0; i < toUpdate.count; i++)
@@ -437,19 +429,13 @@ uint32_t UpdateModuleV2(Update *update, const char *moduleName, const char *plat
     return update_module(update, moduleName, NULL, platform, NULL, 0, needReloadOfModule, 0);
 }
 
-static void delete_string_list(char ***list, size_t count)
-{
-    free_strings(*list, count);
-    *list = NULL;
-}
-
 uint32_t UpdateGetLastUpdatedFiles(Update *update, char ***list, size_t *count, StringListDeleter *deleter)
 {
     *list = calloc(update->lastUpdatedFilesCount + 1, sizeof(char *));
     for (size_t i = 0; i < update->lastUpdatedFilesCount; i++)
         (*list)[i] = strdup(update->lastUpdatedFiles[i]);
     *count = update->lastUpdatedFilesCount;
-    *deleter = delete_string_list;
+    *deleter = sdk_delete_string_list;
     return Success;
 }
 
