@@ -43,6 +43,20 @@ namespace Dalrotia.Managed.Tests
                 });
         }
 
+        /// <summary>
+        /// One refused remediation of a listed name, which the stand-in logs, sends as an event and
+        /// reports through telemetry with the request's properties.
+        /// </summary>
+        private void RemediateEicar(params string[] propertyPairs)
+        {
+            using var remediation = CreateRemediation();
+            remediation.RemediateMalware(new MalwareInformation
+            {
+                MalwareName = "EICAR-Test-File",
+                AdditionalTelemetryInformation = Properties(propertyPairs)
+            });
+        }
+
         private static AdditionalTelemetryInformationProperty[] Properties(params string[] pairs) =>
             Enumerable.Range(0, pairs.Length / 2)
                 .Select(i => new AdditionalTelemetryInformationProperty { Name = pairs[2 * i], Value = pairs[2 * i + 1] }).ToArray();
@@ -68,12 +82,7 @@ namespace Dalrotia.Managed.Tests
         [Fact]
         public void EventsReachTheHostWithTheirProperties()
         {
-            using (var remediation = CreateRemediation())
-                remediation.RemediateMalware(new MalwareInformation
-                {
-                    MalwareName = "EICAR-Test-File",
-                    AdditionalTelemetryInformation = Properties("trigger", "scan", "path", "/tmp/ä")
-                });
+            RemediateEicar("trigger", "scan", "path", "/tmp/ä");
 
             var sent = Assert.Single(host.Events);
             Assert.Equal("RemediateMalware", sent.Name);
@@ -83,12 +92,7 @@ namespace Dalrotia.Managed.Tests
         [Fact]
         public void TelemetryReportsReachTheHostWithSdkIdVersionTextAndProperties()
         {
-            using (var remediation = CreateRemediation())
-                remediation.RemediateMalware(new MalwareInformation
-                {
-                    MalwareName = "EICAR-Test-File",
-                    AdditionalTelemetryInformation = Properties("trigger", "scan")
-                });
+            RemediateEicar("trigger", "scan");
 
             var report = Assert.Single(host.Reports);
             Assert.Equal(SdkNameIds.Remediation, report.Id);
@@ -118,12 +122,7 @@ namespace Dalrotia.Managed.Tests
         [Fact]
         public void EventAndTelemetryPairsAfterAnEmptyKeyStillArrive()
         {
-            using (var remediation = CreateRemediation())
-                remediation.RemediateMalware(new MalwareInformation
-                {
-                    MalwareName = "EICAR-Test-File",
-                    AdditionalTelemetryInformation = Properties("", "dropped", "kept", "yes")
-                });
+            RemediateEicar("", "dropped", "kept", "yes");
 
             var expected = new Dictionary<string, string> { ["kept"] = "yes" };
             Assert.Equal(expected, Assert.Single(host.Events).Properties);
