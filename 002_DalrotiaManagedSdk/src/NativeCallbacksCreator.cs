@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text;
 using Dalrotia.Managed.Sdk.Callbacks.Native;
 using Dalrotia.Managed.Sdk.Callbacks.Native.Configuration;
 using Dalrotia.Managed.Sdk.Callbacks.Native.EventTracking;
@@ -70,6 +71,10 @@ namespace Dalrotia.Managed.Sdk
                 }
                 exclusionListsHolder = null;
             }
+            Marshal.FreeHGlobal(reportErrorCallbackPtr);
+            Marshal.FreeHGlobal(reportErrorNoLogsCallbackPtr);
+            reportErrorCallbackPtr = IntPtr.Zero;
+            reportErrorNoLogsCallbackPtr = IntPtr.Zero;
             logger?.Log(LogSeverity.Debug, LogCategory, "calling dispose");
             logger = null;
             shouldBeLogged = (logSeverity, category, module) => { return false; };
@@ -206,6 +211,9 @@ namespace Dalrotia.Managed.Sdk
             Action<SdkNameIds, Version, string, IDictionary<string, string>> reportErrorCallbackAction,
             Action<SdkNameIds, Version, string, IDictionary<string, string>> reportErrorNoLogsCallbackAction)
         {
+            // A second call replaces the blocks of the first, so those are freed here.
+            Marshal.FreeHGlobal(reportErrorCallbackPtr);
+            Marshal.FreeHGlobal(reportErrorNoLogsCallbackPtr);
             if (reportErrorCallbackAction != null)
             {
                 // TelemetryCallbacks carries pointers to these structures rather than the
@@ -608,6 +616,7 @@ namespace Dalrotia.Managed.Sdk
                         // Releases whatever was allocated before the failure, and returns no
                         // deleter so the engine cannot free the same memory again.
                         FreeMemory();
+                        listSize = 0;
                         deleter = null;
                         return IntPtr.Zero;
                     }
@@ -649,7 +658,7 @@ namespace Dalrotia.Managed.Sdk
                         var command = getProcessCommandLineCallback(pid);
                         Utf8StringConverter commandLineConvert = new Utf8StringConverter(command);
                         commandLine = commandLineConvert.Pointer;
-                        size = (uint)command.Length;
+                        size = (uint)Encoding.UTF8.GetByteCount(command);
                         // The UTF-8 buffer stays allocated until the engine calls this deleter.
                         deleter = (ptr, sizeOfPtr) =>
                         {
@@ -825,7 +834,7 @@ namespace Dalrotia.Managed.Sdk
         private TelemetryCallbacks telemetryCallbacks;
         /// <summary>
         /// Point to unmanaged copies of the structures below. They are AllocHGlobal blocks owned by
-        /// this object.
+        /// this object and freed by Dispose.
         /// </summary>
         private IntPtr reportErrorCallbackPtr = IntPtr.Zero;
         private IntPtr reportErrorNoLogsCallbackPtr = IntPtr.Zero;

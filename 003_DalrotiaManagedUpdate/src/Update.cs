@@ -339,9 +339,6 @@ namespace Dalrotia.Managed.Update
         /// </summary>
         public void Dispose()
         {
-            callbackCreator?.Dispose();
-            callbackCreator = null;
-            
             if (updater != IntPtr.Zero)
             {
                 // After destruction the handle is reset to zero, so a second Dispose, such as the
@@ -350,6 +347,8 @@ namespace Dalrotia.Managed.Update
                 updater = IntPtr.Zero;
             }
             
+            callbackCreator?.Dispose();
+            callbackCreator = null;
             telemetryCallbacks?.Dispose();
             logCallbacks?.Dispose();
             updateCallbacks?.Dispose();

@@ -236,7 +236,7 @@ namespace Dalrotia.Managed.Tests
             using var creator = X64Handler(new X64BitHandlerCallbacks
             {
                 TakeOwnership = (key, is64Bit) => owned.Add((key, is64Bit)),
-                GetProcessCommandLine = pid => $"/usr/bin/worker --id {pid}",
+                GetProcessCommandLine = pid => $"/usr/bin/worker --name Jürgen --id {pid}",
                 GetProcessList = () => new[]
                 {
                     new ProcessInformation
@@ -255,8 +255,8 @@ namespace Dalrotia.Managed.Tests
             uint size;
             Assert.Equal(0u, ((delegate* unmanaged[Cdecl]<IntPtr, uint, IntPtr*, uint*, IntPtr*, uint>)Table.Function(table, 1))(
                 IntPtr.Zero, 41, &commandLine, &size, &commandLineDeleter));
-            Assert.Equal("/usr/bin/worker --id 41", Marshal.PtrToStringUTF8(commandLine));
-            Assert.Equal(23u, size);
+            Assert.Equal("/usr/bin/worker --name Jürgen --id 41", Marshal.PtrToStringUTF8(commandLine));
+            Assert.Equal(38u, size);
             ((delegate* unmanaged[Cdecl]<IntPtr, uint, void>)commandLineDeleter)(commandLine, size);
 
             int count;

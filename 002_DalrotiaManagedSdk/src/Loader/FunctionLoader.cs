@@ -94,7 +94,7 @@ namespace Dalrotia.Managed.Sdk.Loader
                     return p;
                 }
 
-                uint err = NativeMethods.GetLastError();
+                int err = Marshal.GetLastWin32Error();
                 // 193 is the Win32 bad-exe-format error, meaning a library built for the other
                 // architecture, so a later folder may hold the right one.
                 if (err == 193)
@@ -134,7 +134,7 @@ namespace Dalrotia.Managed.Sdk.Loader
                 return Marshal.GetDelegateForFunctionPointer(functionAddress, typeof(T));
             }
 
-            throw new Exception($"Cannot find function {functionName} in dll {dllName}. Error: {NativeMethods.GetLastError()}");
+            throw new Exception($"Cannot find function {functionName} in dll {dllName}. Error: {Marshal.GetLastWin32Error()}");
         }
 
         /// <summary>
