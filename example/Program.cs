@@ -34,7 +34,7 @@ namespace Dalrotia.Managed.Example
             var telemetryCallbacks = new TelemetryCallbacks
             {
                 ReportError = (sdk, version, text, properties) =>
-                    Console.WriteLine($"[telemetry] {sdk} {version.major}.{version.minor}.{version.revision}.{version.build}: {text} {Format(properties)}")
+                    Console.WriteLine($"[telemetry] {sdk} {version.major}.{version.minor}.{version.build}.{version.revision}: {text} {Format(properties)}")
             };
 
             try

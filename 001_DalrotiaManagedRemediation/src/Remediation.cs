@@ -142,7 +142,7 @@ namespace Dalrotia.Managed.Remediation
 
             if (getRemediationVersionFunc(remediation, out var version) == false)
                 throw new Exception("Can't get remediation version");
-            return new System.Version(version.major, version.minor, version.revision, version.build);
+            return new System.Version(version.major, version.minor, version.build, version.revision);
         }
 
         public System.Version GetRdfVersion()
@@ -153,7 +153,7 @@ namespace Dalrotia.Managed.Remediation
             if (getRdfVersionFunc(remediation, out var version) == false)
                 throw new Exception("Can't get RDF version");
 
-            return new System.Version(version.major, version.minor, version.revision, version.build);
+            return new System.Version(version.major, version.minor, version.build, version.revision);
         }
 
         public DateTime GetLicenseExpirationDate()

@@ -328,7 +328,7 @@ namespace Dalrotia.Managed.Update
         {
             UpdateErrorCodes result = (UpdateErrorCodes) getUpdateVersionFunc(out Version nativeVersion);
             version = result == 0
-                ? new System.Version(nativeVersion.major, nativeVersion.minor, nativeVersion.revision, nativeVersion.build)
+                ? new System.Version(nativeVersion.major, nativeVersion.minor, nativeVersion.build, nativeVersion.revision)
                 : new System.Version(0, 0, 0, 0);
             return result;
         }

@@ -105,7 +105,7 @@ static uint32_t read_definitions(Remediation *remediation, const char *licenseFi
         return RdfNotFoundError;
     SdkVersion *version = &remediation->rdfVersion;
     if (getline(&line, &capacity, file) < 0 ||
-        sscanf(line, "%d.%d.%d.%d%n", &version->major, &version->minor, &version->revision, &version->build, &end) != 4 ||
+        sscanf(line, "%d.%d.%d.%d%n", &version->major, &version->minor, &version->build, &version->revision, &end) != 4 ||
         strspn(line + end, "\r\n") != strlen(line + end))
     {
         free(line);

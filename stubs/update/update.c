@@ -25,7 +25,7 @@ enum
 enum { DecisionBoolean, DecisionInt64, DecisionUint64, DecisionString };
 enum { UpdateControlContinue, UpdateControlAbort };
 
-static const SdkVersion StandInVersion = { 1, 0, 0, 0 };
+static const SdkVersion StandInVersion = { .major = 1, .minor = 0, .build = 2, .revision = 5 };
 static const char *const Module = "Update";
 
 typedef struct { uint32_t major, minor, revision, build; } InterfaceVersion;

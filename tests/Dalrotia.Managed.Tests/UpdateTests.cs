@@ -223,7 +223,7 @@ namespace Dalrotia.Managed.Tests
             using var update = Create();
 
             Assert.Equal(UpdateErrorCodes.Success, update.GetUpdateVersion(out var version));
-            Assert.Equal(new System.Version(1, 0, 0, 0), version);
+            Assert.Equal(new System.Version(1, 0, 2, 5), version);
         }
 
         [Fact]
