@@ -114,6 +114,7 @@ namespace Dalrotia.Managed.Remediation
             finally
             {
                 nativeStrings.Dispose();
+                proxySettingsIntPtr?.Dispose();
             }
         }
 
