@@ -23,10 +23,10 @@ namespace Dalrotia.Managed.Update
 
         //functions from dll
         private UpdateFunctionLoader.UpdateCreateV6Delegate createFunc;
-        private UpdateFunctionLoader.UpdateModuleV5Delegate getUpdateModuleV5Func;
-        private UpdateFunctionLoader.UpdateModuleV4Delegate getUpdateModuleV4Func;
-        private UpdateFunctionLoader.UpdateModuleV3Delegate getUpdateModuleV3Func;
-        private UpdateFunctionLoader.UpdateModuleV2Delegate getUpdateModuleV2Func;
+        private UpdateFunctionLoader.UpdateModuleV5Delegate updateModuleV5Func;
+        private UpdateFunctionLoader.UpdateModuleV4Delegate updateModuleV4Func;
+        private UpdateFunctionLoader.UpdateModuleV3Delegate updateModuleV3Func;
+        private UpdateFunctionLoader.UpdateModuleV2Delegate updateModuleV2Func;
         private UpdateFunctionLoader.UpdateGetUpdateVersionDelegate getUpdateVersionFunc;
         private UpdateFunctionLoader.UpdateDestroyV2Delegate destroyFunc;
         private UpdateFunctionLoader.UpdateGetLastUpdatedFilesDelegate getLastUpdatedFilesFunc;
@@ -39,13 +39,12 @@ namespace Dalrotia.Managed.Update
         {
             createFunc = UpdateFunctionLoader.UpdateCreateV6Func(loader);
             destroyFunc = UpdateFunctionLoader.UpdateDestroyV2Func(loader);
-            getUpdateModuleV5Func = UpdateFunctionLoader.UpdateModuleV5Func(loader);
-            getUpdateModuleV4Func = UpdateFunctionLoader.UpdateModuleV4Func(loader);
-            getUpdateModuleV3Func = UpdateFunctionLoader.UpdateModuleV3Func(loader);
-            getUpdateModuleV2Func = UpdateFunctionLoader.UpdateModuleV2Func(loader);
+            updateModuleV5Func = UpdateFunctionLoader.UpdateModuleV5Func(loader);
+            updateModuleV4Func = UpdateFunctionLoader.UpdateModuleV4Func(loader);
+            updateModuleV3Func = UpdateFunctionLoader.UpdateModuleV3Func(loader);
+            updateModuleV2Func = UpdateFunctionLoader.UpdateModuleV2Func(loader);
             getUpdateVersionFunc = UpdateFunctionLoader.GetUpdateVersionFunc(loader);
             getLastUpdatedFilesFunc = UpdateFunctionLoader.UpdateGetLastUpdatedFilesFunc(loader);
-            
         }
         private NativeCallbacksCreator callbackCreator;
         private readonly HGlobalStruct<Sdk.Callbacks.Native.Logging.LogCallbacks> logCallbacks;
@@ -80,66 +79,64 @@ namespace Dalrotia.Managed.Update
                 updateCallbacks = updateCallbacks.Pointer
             };
 
-                // The proxy block and its strings exist only for the duration of the create call
-                // and are freed in finally, whether or not creation succeeded.
-                HGlobalStruct<ProxySettingsNative> proxySettings = null;
-                Utf8StringConverter userName2 = null;
-                Utf8StringConverter password2 = null;
-                Utf8StringConverter server2 = null;
-                try
+            // The proxy block and its strings exist only for the duration of the create call
+            // and are freed in finally, whether or not creation succeeded.
+            HGlobalStruct<ProxySettingsNative> proxySettings = null;
+            Utf8StringConverter proxyUserName = null;
+            Utf8StringConverter proxyPassword = null;
+            Utf8StringConverter proxyServer = null;
+            try
+            {
+                // Without proxy settings the native side receives a zero proxy pointer.
+                if (optional.ProxySettings != null)
                 {
-                    // Without proxy settings the native side receives a zero proxy pointer.
-                    if (optional.ProxySettings != null)
+                    proxyServer = new Utf8StringConverter(optional.ProxySettings.Server);
+                    proxyUserName = new Utf8StringConverter(optional.ProxySettings.UserName);
+                    proxyPassword = new Utf8StringConverter(optional.ProxySettings.Password);
+                    proxySettings = new HGlobalStruct<ProxySettingsNative>(new ProxySettingsNative
                     {
-                        server2 = new Utf8StringConverter(optional.ProxySettings.Server);
-                        userName2 = new Utf8StringConverter(optional.ProxySettings.UserName);
-                        password2 = new Utf8StringConverter(optional.ProxySettings.Password);
-                        proxySettings = new HGlobalStruct<ProxySettingsNative>(new ProxySettingsNative
-                        {
-                            password = password2.Pointer,
-                            server = server2.Pointer,
-                            userName = userName2.Pointer,
-                            port = optional.ProxySettings.Port
-                        });
-                    }
+                        password = proxyPassword.Pointer,
+                        server = proxyServer.Pointer,
+                        userName = proxyUserName.Pointer,
+                        port = optional.ProxySettings.Port
+                    });
+                }
 
-                    // This version number describes the layout of the parameter structures passed
-                    // to the create call, not the updater itself.
-                    UpdateErrorCodes updateErrorCodes = (UpdateErrorCodes) this.createFunc.Invoke(new Native.Version
-                    {
-                        major = 1u,
-                        minor = 0u,
-                        build = 0u,
-                        revision = 0u
-                    }, new Native.MandatoryInitializeParameters
-                    {
-                        server = server.Pointer,
-                        downloadDirectory = downloadDirectory.Pointer,
-                        extractionDirectory = extractionDirectory.Pointer,
-                        destinationDirectory = destinationDirectory.Pointer,
-                        sourceDirectory = sourceDirectory.Pointer
-                    }, new Native.OptionalInitializeParameters
-                    {
-                        proxySettings = proxySettings?.Pointer ?? IntPtr.Zero,
-                        downloadTimeout = optional.DownloadTimeout,
-                        connectTimeout = optional.ConnectTimeout
-                    }, callbacksNative, out updater);
-                    // Any nonzero code is a failure. The callback structs already allocated stay
-                    // in fields and are released by Dispose or the finalizer.
-                    if (updateErrorCodes != 0)
-                    {
-                        throw new UpdateErrorCodeException(updateErrorCodes, "Can't create Update instance");
-                    }
-                }
-                finally
+                // This version number describes the layout of the parameter structures passed
+                // to the create call, not the updater itself.
+                UpdateErrorCodes result = (UpdateErrorCodes) createFunc(new Native.Version
                 {
-                    proxySettings?.Dispose();
-                    userName2?.Dispose();
-                    password2?.Dispose();
-                    server2?.Dispose();
+                    major = 1,
+                    minor = 0,
+                    build = 0,
+                    revision = 0
+                }, new Native.MandatoryInitializeParameters
+                {
+                    server = server.Pointer,
+                    downloadDirectory = downloadDirectory.Pointer,
+                    extractionDirectory = extractionDirectory.Pointer,
+                    destinationDirectory = destinationDirectory.Pointer,
+                    sourceDirectory = sourceDirectory.Pointer
+                }, new Native.OptionalInitializeParameters
+                {
+                    proxySettings = proxySettings?.Pointer ?? IntPtr.Zero,
+                    downloadTimeout = optional.DownloadTimeout,
+                    connectTimeout = optional.ConnectTimeout
+                }, callbacksNative, out updater);
+                // Any nonzero code is a failure. The callback structs already allocated stay
+                // in fields and are released by Dispose or the finalizer.
+                if (result != 0)
+                {
+                    throw new UpdateErrorCodeException(result, "Can't create Update instance");
                 }
-            
-            
+            }
+            finally
+            {
+                proxySettings?.Dispose();
+                proxyUserName?.Dispose();
+                proxyPassword?.Dispose();
+                proxyServer?.Dispose();
+            }
         }
         /// <summary>
         /// The finalizer runs the same Dispose path. The handle is reset to zero and the loader is
@@ -171,8 +168,8 @@ namespace Dalrotia.Managed.Update
                         continue;
                     }
                     
-                    var convertedString = new Utf8StringConverter(decisionParam.Name);
-                    nativeStrings.List.Add(convertedString);
+                    var convertedName = new Utf8StringConverter(decisionParam.Name);
+                    nativeStrings.List.Add(convertedName);
 
                     // Each native entry is a name pointer, then a type field one pointer later,
                     // then a 64-bit value one more pointer later. If the struct is 24 bytes in a
@@ -182,7 +179,7 @@ namespace Dalrotia.Managed.Update
                     int offsetType = offsetName + Marshal.SizeOf(typeof(IntPtr));
                     int offsetValue = offsetType + Marshal.SizeOf(typeof(IntPtr));
 
-                    Marshal.WriteIntPtr(nativeDecisionParams.Pointer, offsetName, convertedString.Pointer);
+                    Marshal.WriteIntPtr(nativeDecisionParams.Pointer, offsetName, convertedName.Pointer);
                     long value;
                     Native.DecisionParam.Type paramType;
                     switch (decisionParam)
@@ -204,12 +201,12 @@ namespace Dalrotia.Managed.Update
                             break;
                         case DecisionParam<string> typedValue:
                             paramType = Native.DecisionParam.Type.String;
-                            var convertedString2 = new Utf8StringConverter(typedValue.Value);
-                            nativeStrings.List.Add(convertedString2);
+                            var convertedValue = new Utf8StringConverter(typedValue.Value);
+                            nativeStrings.List.Add(convertedValue);
                             // The value slot holds the address of the UTF-8 copy. That copy is
                             // kept in nativeStrings so it stays allocated until the native call
                             // returns.
-                            value = (long) convertedString2.Pointer;
+                            value = (long) convertedValue.Pointer;
                             break;
                         default:
                             // Only bool, long, ulong and string parameters are supported. Any
@@ -233,12 +230,12 @@ namespace Dalrotia.Managed.Update
                         build = 0
                     },
                     decisionParams = nativeDecisionParams.Pointer,
-                    decisionParamsCount = (UIntPtr) (ulong) decisionParamCount
+                    decisionParamsCount = (UIntPtr) decisionParamCount
                 });
 
                 // V5 takes a pointer to the context struct, which holds the parameter buffer and
                 // its count.
-                return (UpdateErrorCodes) getUpdateModuleV5Func.Invoke(updater, moduleName, currentModuleVersion, platform, updateContextPtr.Pointer, out needReloadOfModule, (uint) updateFlags);
+                return (UpdateErrorCodes) updateModuleV5Func(updater, moduleName, currentModuleVersion, platform, updateContextPtr.Pointer, out needReloadOfModule, (uint) updateFlags);
             }
             finally
             {
@@ -260,7 +257,7 @@ namespace Dalrotia.Managed.Update
             };
             // The native call receives an array and an explicit count. A null parameter set is
             // passed as a null array with count zero.
-            return UpdateModuleWithDecision(updateContext, out needReloadOfModule, (Native.DecisionParam[] nativeDecisionParams, out bool needReloadOfModuleTmp) => (UpdateErrorCodes) getUpdateModuleV4Func(updater, moduleName, currentModuleVersion, platform, nativeDecisionParams?.ToArray(), (UIntPtr) (ulong) (nativeDecisionParams?.Length ?? 0), out needReloadOfModuleTmp, (uint) updateFlags));
+            return UpdateModuleWithDecision(updateContext, out needReloadOfModule, (Native.DecisionParam[] nativeDecisionParams, out bool needReloadOfModuleTmp) => (UpdateErrorCodes) updateModuleV4Func(updater, moduleName, currentModuleVersion, platform, nativeDecisionParams, (UIntPtr) (nativeDecisionParams?.Length ?? 0), out needReloadOfModuleTmp, (uint) updateFlags));
         }
 
         [Obsolete("This UpdateModuleV3 function is deprecated use UpdateModule instead")]
@@ -270,14 +267,14 @@ namespace Dalrotia.Managed.Update
             {
                 DecisionParams = decisionParams
             };
-            return UpdateModuleWithDecision(updateContext, out needReloadOfModule, (Native.DecisionParam[] nativeDecisionParams, out bool needReloadOfModuleTmp) => (UpdateErrorCodes) getUpdateModuleV3Func(updater, moduleName, currentModuleVersion, platform, nativeDecisionParams?.ToArray(), (UIntPtr) (ulong) (nativeDecisionParams?.Length ?? 0), out needReloadOfModuleTmp));
+            return UpdateModuleWithDecision(updateContext, out needReloadOfModule, (Native.DecisionParam[] nativeDecisionParams, out bool needReloadOfModuleTmp) => (UpdateErrorCodes) updateModuleV3Func(updater, moduleName, currentModuleVersion, platform, nativeDecisionParams, (UIntPtr) (nativeDecisionParams?.Length ?? 0), out needReloadOfModuleTmp));
         }
 
         [Obsolete("This UpdateModule function is deprecated use UpdateModule instead")]
         protected UpdateErrorCodes UpdateModuleV2(string moduleName, string platform, out bool needReloadOfModule)
         {
             // This overload sends no decision parameters and no flags.
-            return (UpdateErrorCodes) getUpdateModuleV2Func(updater, moduleName, platform, out needReloadOfModule);
+            return (UpdateErrorCodes) updateModuleV2Func(updater, moduleName, platform, out needReloadOfModule);
         }
 
         public UpdateErrorCodes UpdateGetLastUpdatedFiles(out IEnumerable<string> updatedFilesList)
@@ -303,10 +300,10 @@ namespace Dalrotia.Managed.Update
 
                 // Marshal.Copy needs an int argument, it cannot marshal IntPtr or UIntPtr, so we convert it here
                 IntPtr[] filenames = new IntPtr[(uint) lastUpdatedFilesCount];
-                Marshal.Copy(lastUpdatedFiles, filenames, 0, (int) (uint) lastUpdatedFilesCount);
+                Marshal.Copy(lastUpdatedFiles, filenames, 0, (int) lastUpdatedFilesCount);
 
                 var local = new List<string>();
-                for (int i = 0; i < (int) (uint) lastUpdatedFilesCount; i++)
+                for (int i = 0; i < (int) lastUpdatedFilesCount; i++)
                 {
                     local.Add(Utf8StringConverter.FromUtf8IntPtr(filenames[i]));
                 }
@@ -438,12 +435,9 @@ namespace Dalrotia.Managed.Update
             var nativeStrings = new NativeStringList();
             try
             {
-                var nativeDecisionParams = GetNativeDecisionParams(updateContext.DecisionParams, ref nativeStrings);
-                // GetNativeDecisionParams returns a List, so ToArray runs. A null result stays
-                // null.
-                var arrayOfNativeDecisionParams = nativeDecisionParams as Native.DecisionParam[] ?? nativeDecisionParams?.ToArray();
+                var nativeDecisionParams = GetNativeDecisionParams(updateContext.DecisionParams, ref nativeStrings)?.ToArray();
 
-                return updateModule.Invoke(arrayOfNativeDecisionParams, out needReloadOfModule);
+                return updateModule(nativeDecisionParams, out needReloadOfModule);
             }
             finally
             {
@@ -462,15 +456,13 @@ namespace Dalrotia.Managed.Update
             {
                 return null;
             }
-            // The input is enumerated exactly once.
-            var decisionParamsList = decisionParams.ToList();
             var managedNativeDecisionParams = new List<Native.DecisionParam>();
 
-            foreach (var decisionParam in decisionParamsList)
+            foreach (var decisionParam in decisionParams)
             {
-                var convertedString = new Utf8StringConverter(decisionParam.Name);
-                nativeStrings.List.Add(convertedString);
-                var newItem = new Native.DecisionParam {name = convertedString.Pointer};
+                var convertedName = new Utf8StringConverter(decisionParam.Name);
+                nativeStrings.List.Add(convertedName);
+                var newItem = new Native.DecisionParam {name = convertedName.Pointer};
                 switch (decisionParam)
                 {
                     case DecisionParam<bool> typedValue:
@@ -487,9 +479,9 @@ namespace Dalrotia.Managed.Update
                         break;
                     case DecisionParam<string> typedValue:
                         newItem.type = Native.DecisionParam.Type.String;
-                        var convertedString2 = new Utf8StringConverter(typedValue.Value);
-                        nativeStrings.List.Add(convertedString2);
-                        newItem.value = (long) convertedString2.Pointer;
+                        var convertedValue = new Utf8StringConverter(typedValue.Value);
+                        nativeStrings.List.Add(convertedValue);
+                        newItem.value = (long) convertedValue.Pointer;
                         break;
                     default:
                         throw new ArgumentOutOfRangeException();
@@ -515,36 +507,34 @@ namespace Dalrotia.Managed.Update
             }
             
             //Allocate an array to be able to marshal the data
-            var asManagedArrayOfStrings = new IntPtr[numFiles * 4];
+            var slots = new IntPtr[numFiles * 4];
 
-            Marshal.Copy(listPointer, asManagedArrayOfStrings, 0, (int)(numFiles * 4));
+            Marshal.Copy(listPointer, slots, 0, (int)(numFiles * 4));
 
             List<FileUpdateInformation> converted = new List<FileUpdateInformation>();
 
             int j = 0;
-            FileUpdateInformation fileUpdateInformationNative = new FileUpdateInformation();
-            foreach (IntPtr nativeString in asManagedArrayOfStrings)
+            FileUpdateInformation fileUpdateInformation = new FileUpdateInformation();
+            foreach (IntPtr slot in slots)
             {
-                int i = j % 4;
-                switch (i)
+                switch (j % 4)
                 {
                     case 0:
                         // A null native string becomes an empty string, so the three string
                         // properties are never null.
-                        fileUpdateInformationNative = new FileUpdateInformation() {FileName = Utf8StringConverter.FromUtf8IntPtr(nativeString) ?? string.Empty};
+                        fileUpdateInformation = new FileUpdateInformation() {FileName = Utf8StringConverter.FromUtf8IntPtr(slot)};
                         break;
                     case 1:
-                        fileUpdateInformationNative.LocalHash = Utf8StringConverter.FromUtf8IntPtr(nativeString) ?? string.Empty;
+                        fileUpdateInformation.LocalHash = Utf8StringConverter.FromUtf8IntPtr(slot);
                         break;
                     case 2:
-                        fileUpdateInformationNative.ServerHash = Utf8StringConverter.FromUtf8IntPtr(nativeString) ?? string.Empty;
+                        fileUpdateInformation.ServerHash = Utf8StringConverter.FromUtf8IntPtr(slot);
                         break;
                     case 3:
-                        var fileExist = nativeString.ToInt32();
-                        fileUpdateInformationNative.FileExist = fileExist != 0;
+                        fileUpdateInformation.FileExist = slot.ToInt32() != 0;
                         // An entry is added only when its fourth slot is reached. A nonzero flag
                         // means the file exists.
-                        converted.Add(fileUpdateInformationNative);
+                        converted.Add(fileUpdateInformation);
                         break;
                 }
 
