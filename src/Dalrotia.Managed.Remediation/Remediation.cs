@@ -53,7 +53,7 @@ namespace Dalrotia.Managed.Remediation
             // Every UTF-8 string built for creation goes into nativeStrings. The finally block
             // frees them once createFunc returns or throws.
             var nativeStrings = new NativeStringList();
-            HGlobalStruct<ProxySettingsNative> proxySettingsIntPtr = null;
+            HGlobalStruct<ProxySettingsNative> proxySettings = null;
             try
             {
                 var licenceFilePathUtf8Value = new Utf8StringConverter(mandatory.LicenseFilePath);
@@ -83,7 +83,7 @@ namespace Dalrotia.Managed.Remediation
                     var passwordUtf8Value = new Utf8StringConverter(optional.ProxySettings.Password);
                     nativeStrings.List.Add(passwordUtf8Value);
 
-                    proxySettingsIntPtr = new HGlobalStruct<ProxySettingsNative>(
+                    proxySettings = new HGlobalStruct<ProxySettingsNative>(
                         new ProxySettingsNative()
                         {
                             password = passwordUtf8Value.Pointer,
@@ -97,7 +97,7 @@ namespace Dalrotia.Managed.Remediation
                 var optionalNative = new Native.OptionalInitializeParameters()
                 {
                     enableEnhancedGenericRoutines = optional.EnableEnhancedGenericRoutines,
-                    proxySettings = proxySettingsIntPtr != null ? proxySettingsIntPtr.Pointer : IntPtr.Zero
+                    proxySettings = proxySettings != null ? proxySettings.Pointer : IntPtr.Zero
                 };
 
                 // On a failure code the handle is reset to zero. The query methods then reject
@@ -114,7 +114,7 @@ namespace Dalrotia.Managed.Remediation
             finally
             {
                 nativeStrings.Dispose();
-                proxySettingsIntPtr?.Dispose();
+                proxySettings?.Dispose();
             }
         }
 
@@ -209,7 +209,7 @@ namespace Dalrotia.Managed.Remediation
                 var destinationSize = (int)size.ToUInt32();
 
                 var destination = new IntPtr[destinationSize];
-                Marshal.Copy(result, destination, 0, (int)destinationSize);
+                Marshal.Copy(result, destination, 0, destinationSize);
 
                 // ToList copies every name now, before finally frees the native array. A lazy
                 // Select would read the strings after they are released.

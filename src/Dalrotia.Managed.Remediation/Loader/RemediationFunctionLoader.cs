@@ -75,7 +75,7 @@ namespace Dalrotia.Managed.Remediation.Loader
         internal delegate uint GetLicenseStateDelegate(IntPtr obj);
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        internal delegate bool GetRdfVersionDelegate(IntPtr obj, out Version interfaceVersion);
+        internal delegate bool GetRdfVersionDelegate(IntPtr obj, out Version rdfVersion);
 
         /// <summary>
         /// The returned array holds numberOfElements entries, and the same count must be passed
@@ -88,7 +88,7 @@ namespace Dalrotia.Managed.Remediation.Loader
             out RemediationStringListDeleterDelegate deleter);
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        internal delegate bool GetRemediationVersionDelegate(IntPtr obj, out Version interfaceVersion);
+        internal delegate bool GetRemediationVersionDelegate(IntPtr obj, out Version remediationVersion);
 
         /// <summary>
         /// Both remediation calls take the info struct by ref and fill the result struct, which is
@@ -103,7 +103,7 @@ namespace Dalrotia.Managed.Remediation.Loader
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         internal delegate bool RemediateMalwareDelegate(
             IntPtr obj,
-            ref Native.MalwareInformation genericInfo,
+            ref Native.MalwareInformation malwareInfo,
             out Native.RemediationResult remediationResult);
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
