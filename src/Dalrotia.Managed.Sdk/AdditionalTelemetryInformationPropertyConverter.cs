@@ -30,7 +30,7 @@ namespace Dalrotia.Managed.Sdk {
             HGlobalRaii propertiesPointer = new HGlobalRaii(Marshal.SizeOf(typeof(AdditionalTelemetryInformationPropertyNative)) * properties.Length);
 
             for (int i = 0; i < properties.Length; ++i) {
-                AdditionalTelemetryInformationProperty property = properties.ElementAt(i);
+                AdditionalTelemetryInformationProperty property = properties[i];
                 // A null entry is skipped, so its slot keeps whatever the block held and is not
                 // written here.
                 if (property == null) {

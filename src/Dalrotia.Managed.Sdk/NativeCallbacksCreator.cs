@@ -33,7 +33,7 @@ namespace Dalrotia.Managed.Sdk
             Func<LogSeverity, string, string, bool> shouldBeLogged = null)
         {
             this.log = log;
-            this.shouldBeLogged = shouldBeLogged ?? ((logSeverity, category, module) => { return true; });
+            this.shouldBeLogged = shouldBeLogged ?? ((severity, module, category) => true);
             logger = new Logger(this.log, this.shouldBeLogged);
         }
 
@@ -77,7 +77,7 @@ namespace Dalrotia.Managed.Sdk
             reportErrorNoLogsCallbackPtr = IntPtr.Zero;
             logger?.Log(LogSeverity.Debug, LogCategory, "calling dispose");
             logger = null;
-            shouldBeLogged = (logSeverity, category, module) => { return false; };
+            shouldBeLogged = (severity, module, category) => false;
             log = null;
         }
 
@@ -139,18 +139,18 @@ namespace Dalrotia.Managed.Sdk
                 sendEvent.callback = (clientData, eventName, properties, propertyCount) =>
                 {
                     var count = propertyCount.ToUInt32();
-                    var indicators = new IntPtr[count * 2];
-                    Marshal.Copy(properties, indicators, 0, (int)count * 2);
+                    var pointers = new IntPtr[count * 2];
+                    Marshal.Copy(properties, pointers, 0, (int)count * 2);
                     var propertiesDictionary = new Dictionary<string, string>();
 
                     int position = 0;
                     var currentKey = string.Empty;
-                    foreach (var current in indicators)
+                    foreach (var current in pointers)
                     {
                         if (position % 2 == 0)
                         {
                             // A null key pointer is turned into an empty key.
-                            currentKey = Utf8StringConverter.FromUtf8IntPtr(current) ?? string.Empty;
+                            currentKey = Utf8StringConverter.FromUtf8IntPtr(current);
                         }
                         else
                         {
@@ -182,16 +182,16 @@ namespace Dalrotia.Managed.Sdk
             return (clientData, sdkNameIds, sdkVersion, errorText, properties, propertyCount) =>
             {
                 var count = propertyCount.ToUInt32();
-                var indicators = new IntPtr[count * 2];
-                Marshal.Copy(properties, indicators, 0, (int)count * 2);
+                var pointers = new IntPtr[count * 2];
+                Marshal.Copy(properties, pointers, 0, (int)count * 2);
                 var propertiesDictionary = new Dictionary<string, string>();
                 int position = 0;
                 var currentKey = string.Empty;
-                foreach (var current in indicators)
+                foreach (var current in pointers)
                 {
                     if (position % 2 == 0)
                     {
-                        currentKey = Utf8StringConverter.FromUtf8IntPtr(current) ?? string.Empty;
+                        currentKey = Utf8StringConverter.FromUtf8IntPtr(current);
                     }
                     else
                     {
@@ -219,14 +219,13 @@ namespace Dalrotia.Managed.Sdk
                 // TelemetryCallbacks carries pointers to these structures rather than the
                 // structures themselves. So each one is copied into unmanaged memory, and the
                 // delegate becomes a function pointer during that copy.
-                var reportErrorFuncPointer = new ReportErrorCallback()
+                // This field keeps the delegate alive. The unmanaged copy at
+                // reportErrorCallbackPtr holds only its function pointer.
+                reportErrorCallback = new ReportErrorCallback()
                 {
                     clientData = IntPtr.Zero,
                     callback = ReportTelemetryErrorCallbackFunction(reportErrorCallbackAction)
                 };
-                // This field keeps the delegate alive. The unmanaged copy at
-                // reportErrorCallbackPtr holds only its function pointer.
-                reportErrorCallback = reportErrorFuncPointer;
 
                 reportErrorCallbackPtr = Marshal.AllocHGlobal(Marshal.SizeOf(reportErrorCallback));
                 Marshal.StructureToPtr(reportErrorCallback, reportErrorCallbackPtr, false);
@@ -239,12 +238,11 @@ namespace Dalrotia.Managed.Sdk
 
             if (reportErrorNoLogsCallbackAction != null)
             {
-                var reportErrorNoLogsFuncPointer = new ReportErrorCallback()
+                reportErrorNoLogsCallback = new ReportErrorCallback()
                 {
                     clientData = IntPtr.Zero,
                     callback = ReportTelemetryErrorCallbackFunction(reportErrorNoLogsCallbackAction)
                 };
-                reportErrorNoLogsCallback = reportErrorNoLogsFuncPointer;
 
                 reportErrorNoLogsCallbackPtr = Marshal.AllocHGlobal(Marshal.SizeOf(reportErrorNoLogsCallback));
                 Marshal.StructureToPtr(reportErrorNoLogsCallback, reportErrorNoLogsCallbackPtr, false);
@@ -348,9 +346,9 @@ namespace Dalrotia.Managed.Sdk
                     // converted to managed strings before the handler runs, so the native buffer
                     // only needs to live for the duration of this call.
                     var count = numberOfElement.ToUInt32();
-                    var indicators = new IntPtr[count];
-                    Marshal.Copy(exclusionList, indicators, 0, (int)count);
-                    var exclList = indicators.Select(Utf8StringConverter.FromUtf8IntPtr).ToList();
+                    var pointers = new IntPtr[count];
+                    Marshal.Copy(exclusionList, pointers, 0, (int)count);
+                    var exclList = pointers.Select(Utf8StringConverter.FromUtf8IntPtr).ToList();
                     setExclusionListCallback(exclusionListType, exclList);
                 });
             }
@@ -802,9 +800,9 @@ namespace Dalrotia.Managed.Sdk
         /// </summary>
         private static uint Win32FromHresult(int hResult)
         {
-            uint ERROR_SEVERITY_ERROR = 1;
-            uint FACILITY_WIN32 = 7;
-            uint HRESULT_FROM_WIN32_ERROR_SEVERITY_ERROR = MakeHresult((int) ERROR_SEVERITY_ERROR, (int) FACILITY_WIN32, 0);
+            int ERROR_SEVERITY_ERROR = 1;
+            int FACILITY_WIN32 = 7;
+            uint HRESULT_FROM_WIN32_ERROR_SEVERITY_ERROR = MakeHresult(ERROR_SEVERITY_ERROR, FACILITY_WIN32, 0);
             // Both sides are widened to long and the mask clears the sign extension of a negative
             // hResult. So 0x80070005 matches 0x80070000 here and returns 5.
             if ((hResult & 0xFFFF0000) == HRESULT_FROM_WIN32_ERROR_SEVERITY_ERROR)

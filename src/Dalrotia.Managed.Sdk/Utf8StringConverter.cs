@@ -16,14 +16,12 @@ namespace Dalrotia.Managed.Sdk
     public Utf8StringConverter(string unicodeString) : base(GetSize(unicodeString))
     {
       UnicodeString = unicodeString;
-      var r = GetList(unicodeString);
-      if (r == null || Pointer == IntPtr.Zero)
+      var bytes = GetList(unicodeString);
+      if (bytes == null || Pointer == IntPtr.Zero)
       {
         return;
       }
-      // GetList returns a List, so ToArray always runs; the cast only skips the copy if that ever
-      // changes to an array.
-      var array = r as byte[] ?? r.ToArray();
+      var array = bytes.ToArray();
       Marshal.Copy(array, 0, Pointer, array.Length);
     }
 

@@ -87,11 +87,11 @@ namespace Dalrotia.Managed.Sdk.Loader
                     continue;
                 }
 
-                IntPtr p = NativeMethods.LoadLibrary(fullPath);
-                if (p != IntPtr.Zero)
+                IntPtr library = NativeMethods.LoadLibrary(fullPath);
+                if (library != IntPtr.Zero)
                 {
                     Log(LogSeverity.Debug, "dalrotia.managed.sdk", "FunctionLoader", "Use dll from path: " + fullPath);
-                    return p;
+                    return library;
                 }
 
                 int err = Marshal.GetLastWin32Error();
@@ -120,7 +120,7 @@ namespace Dalrotia.Managed.Sdk.Loader
 
             if (libs.ContainsKey(dllName))
             {
-                lib = libs[dllName].Object;
+                lib = libs[dllName].Handle;
             }
             else
             {
@@ -148,9 +148,9 @@ namespace Dalrotia.Managed.Sdk.Loader
                 return;
             }
 
-            foreach (KeyValuePair<string, Library> f in libs)
+            foreach (KeyValuePair<string, Library> library in libs)
             {
-                f.Value.Dispose();
+                library.Value.Dispose();
             }
 
             libs = null;
@@ -164,11 +164,11 @@ namespace Dalrotia.Managed.Sdk.Loader
     /// </summary>
     class Library : IDisposable
     {
-        internal IntPtr Object { get; set; }
+        internal IntPtr Handle { get; set; }
 
-        internal Library(IntPtr p)
+        internal Library(IntPtr handle)
         {
-            this.Object = p;
+            Handle = handle;
         }
 
         ~Library()
@@ -178,13 +178,13 @@ namespace Dalrotia.Managed.Sdk.Loader
 
         public void Dispose()
         {
-            if (Object == IntPtr.Zero)
+            if (Handle == IntPtr.Zero)
             {
                 return;
             }
 
-            NativeMethods.FreeLibrary(Object);
-            Object = IntPtr.Zero;
+            NativeMethods.FreeLibrary(Handle);
+            Handle = IntPtr.Zero;
         }
     }
 }

@@ -17,7 +17,7 @@ namespace Dalrotia.Managed.Sdk.Types
     {
       this.log = log;
       // A missing filter logs everything.
-      this.shouldBeLogged = shouldBeLogged ?? ((logSeverity, category, module) => { return true; });
+      this.shouldBeLogged = shouldBeLogged ?? ((severity, component, category) => true);
     }
 
     internal void Log(LogSeverity severity, string category, string message)

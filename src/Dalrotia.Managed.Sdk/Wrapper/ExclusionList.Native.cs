@@ -102,20 +102,20 @@ namespace Dalrotia.Managed.Sdk.Wrapper
         {
             if (!DeleterMap.ContainsKey(nativePtr))
                 return;
-            ExclusionList p = DeleterMap[nativePtr];
-            p?.DoDelete();
+            ExclusionList exclusionList = DeleterMap[nativePtr];
+            exclusionList?.DoDelete();
         }
 
         internal IntPtr GetExclusionList(ExclusionListType type, out UIntPtr elements, out ExclusionListPathDeleter deleter)
         {
             IEnumerable<string> exclusionList = getExclusionList(type);
-            string[] s = exclusionList.ToArray();
-            elements = (UIntPtr)s.Length;
-            array = new IntPtr[s.Length];
-            toBeFreedUtf8Converted = new Utf8StringConverter[s.Length];
-            for (int i = 0; i < s.Length; i++)
+            string[] paths = exclusionList.ToArray();
+            elements = (UIntPtr)paths.Length;
+            array = new IntPtr[paths.Length];
+            toBeFreedUtf8Converted = new Utf8StringConverter[paths.Length];
+            for (int i = 0; i < paths.Length; i++)
             {
-                toBeFreedUtf8Converted[i] = new Utf8StringConverter(s[i]);
+                toBeFreedUtf8Converted[i] = new Utf8StringConverter(paths[i]);
                 array[i] = toBeFreedUtf8Converted[i].Pointer;
             }
 
