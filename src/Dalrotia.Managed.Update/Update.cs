@@ -125,7 +125,7 @@ namespace Dalrotia.Managed.Update
                 }, callbacksNative, out updater);
                 // Any nonzero code is a failure. The callback structs already allocated stay
                 // in fields and are released by Dispose or the finalizer.
-                if (result != 0)
+                if (result != UpdateErrorCodes.Success)
                 {
                     throw new UpdateErrorCodeException(result, "Can't create Update instance");
                 }
@@ -324,7 +324,7 @@ namespace Dalrotia.Managed.Update
         public UpdateErrorCodes GetUpdateVersion(out System.Version version)
         {
             UpdateErrorCodes result = (UpdateErrorCodes) getUpdateVersionFunc(out Version nativeVersion);
-            version = result == 0
+            version = result == UpdateErrorCodes.Success
                 ? new System.Version(nativeVersion.major, nativeVersion.minor, nativeVersion.build, nativeVersion.revision)
                 : new System.Version(0, 0, 0, 0);
             return result;

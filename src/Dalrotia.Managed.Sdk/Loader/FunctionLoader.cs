@@ -60,8 +60,6 @@ namespace Dalrotia.Managed.Sdk.Loader
             Dispose();
         }
 
-        #region IDisposable Support
-
         private void Log(LogSeverity severity, string module, string category, string message)
         {
             // Nothing is logged without a Log callback. A missing filter means every message is
@@ -136,6 +134,8 @@ namespace Dalrotia.Managed.Sdk.Loader
 
             throw new Exception($"Cannot find function {functionName} in dll {dllName}. Error: {Marshal.GetLastWin32Error()}");
         }
+
+        #region IDisposable Support
 
         /// <summary>
         /// After Dispose, libs is null and later calls return at once. Delegates loaded earlier
